@@ -27,8 +27,8 @@ Console.WriteLine($"Bought {musketeers.name}: class {hero.classUpgrade.definitio
 // The hero's musketeer squad meets an enemy within range; frames run until a round is fired.
 var musketeer = GameContent.SpawnSquad(hero, Vector3.zero)[0];
 var enemy = GameContent.SpawnEnemy(new Vector3(0, 0, 11));
-while (!Arrow.lastLaunched && Time.time < 10) EngineLoop.RunFrame();
-var round = Traverse.Create(Arrow.lastLaunched);
+while (Arrow.launched.Count == 0 && Time.time < 10) EngineLoop.RunFrame();
+var round = Traverse.Create(Arrow.launched[0]);
 var flight = round.Field<Projectile>("projectile").Value;
 Console.WriteLine($"Round fired at {Time.time:F2} s from {flight.pos}, speed {flight.velocity.magnitude:F1}, damage {round.Field<AttackSettings>("attackSettings").Value.damage}");
 var health = enemy.health;

@@ -339,8 +339,8 @@ namespace Voxels.TowerDefense.Ballistics {
     public class Arrow : Shootable {
         static readonly Stack<Arrow> pool = new Stack<Arrow>();
 
-        // Stand-in only: the arrow that was launched last, for a run to follow.
-        public static Arrow lastLaunched { get; private set; }
+        // Stand-in only: every launch in order, for a run to follow.
+        public static readonly List<Arrow> launched = new List<Arrow>();
 
         public SpriteRenderer spriteRenderer;
         public AgentState projectiling = new AgentState();
@@ -372,7 +372,7 @@ namespace Voxels.TowerDefense.Ballistics {
             projectile.pos = transform.position;
             projectile.velocity = velocity;
             projectiling.SetActive(true);
-            lastLaunched = this;
+            launched.Add(this);
         }
 
         // One step of flight: drag and gravity, then a look ahead for bodies and the rising or falling mask.

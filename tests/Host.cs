@@ -4,6 +4,7 @@ using BadNorth.Musketeers;
 using HarmonyLib;
 using UnityEngine;
 using Voxels.TowerDefense;
+using Voxels.TowerDefense.Ballistics;
 using Xunit;
 
 // Harmony and the game keep static state, so the tests run one at a time.
@@ -46,6 +47,7 @@ static class Host {
         EngineLoop.DestroyAll();
         GameContent.Load();
         IslandGameplayManager.combatAudioRequests.Clear();
+        Arrow.launched.Clear();
         Profile.userSettings.sfxVolume = 10;
     }
 
@@ -57,6 +59,13 @@ static class Host {
 
     internal static void Run(float seconds) {
         for (var frames = (int)System.Math.Round(seconds / 0.02f); frames > 0; frames--) EngineLoop.RunFrame();
+    }
+
+    // Runs frames until the next launch, and gives that arrow.
+    internal static Arrow NextLaunch() {
+        var launches = Arrow.launched.Count;
+        for (var frames = 0; frames < 500 && Arrow.launched.Count == launches; frames++) EngineLoop.RunFrame();
+        return Arrow.launched[launches];
     }
 
     internal static T Field<T>(object instance, string name) => Traverse.Create(instance).Field<T>(name).Value;
