@@ -48,6 +48,7 @@ static class Host {
         GameContent.Load();
         IslandGameplayManager.combatAudioRequests.Clear();
         Arrow.launched.Clear();
+        PrefabManager.instance.dustEffect.playedAt.Clear();
         Profile.userSettings.sfxVolume = 10;
     }
 
@@ -67,6 +68,8 @@ static class Host {
         for (var frames = 0; frames < 500 && Arrow.launched.Count == launches; frames++) EngineLoop.RunFrame();
         return Arrow.launched[launches];
     }
+
+    internal static void Near(Vector3 expected, Vector3 actual) => Assert.True((expected - actual).magnitude < 1e-3f, $"{expected} != {actual}");
 
     internal static T Field<T>(object instance, string name) => Traverse.Create(instance).Field<T>(name).Value;
 }

@@ -22,7 +22,7 @@ public class TargetingTests {
         Assert.False(archer.GetComponent<Archery>().shooting.active);
         var offset = enemy.col.bounds.center - archery.ShootPos;
         var led = offset + enemy.navPos.velocity * (offset.magnitude / 32);
-        Assert.True((archery.aimDirTarget - led.normalized * 32).magnitude < 1e-3f);
+        Host.Near(led.normalized * 32, archery.aimDirTarget);
     }
 
     [Fact]
