@@ -24,8 +24,9 @@ hero.TryPurchase(musketeers.upgrade, musketeers.level, ref coins);
 menu.up.SetActive(false);
 Console.WriteLine($"Bought {musketeers.name}: class {hero.classUpgrade.definition.name} at level {hero.classUpgrade.level}, {coins} coins left");
 
-// The hero's musketeer squad meets an enemy within range; frames run until a round is fired.
-var musketeer = GameContent.SpawnSquad(hero, Vector3.zero)[0];
+// The hero's musketeer squad meets an enemy beyond the archers' range of 10 but within its own;
+// frames run until a round is fired.
+GameContent.SpawnSquad(hero, Vector3.zero);
 var enemy = GameContent.SpawnEnemy(new Vector3(0, 0, 11));
 while (Arrow.launched.Count == 0 && Time.time < 10) EngineLoop.RunFrame();
 var round = Traverse.Create(Arrow.launched[0]);

@@ -221,13 +221,12 @@ namespace UnityEngine {
     public static class Time {
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
-        public static float deltaTime { get; private set; } = 0.02f;
         public static float fixedDeltaTime { get; private set; } = 0.02f;
         public static int frameCount { get; private set; }
 
         internal static void Advance(float seconds) {
             frameCount++;
-            deltaTime = fixedDeltaTime = seconds;
+            fixedDeltaTime = seconds;
             time += seconds;
             unscaledTime += seconds;
         }

@@ -68,6 +68,8 @@ public class FiringTests {
         Host.NextLaunch();
         var fired = Time.time;
         Host.Run(4.98f);
+        // The game's own call to shoot is refused while reloading.
+        Assert.Null(archery.Shoot(Vector3.forward * 32, archery.GetComponent<TrajectoryUtility>().settings));
         Assert.Single(Arrow.launched);
         Assert.Null(Host.Field<Shootable>(archery, "shootable"));
         Assert.False(archery.shooting.active);
