@@ -296,17 +296,18 @@ namespace UnityEngine {
     public static class ImageConversion {
         // Decodes PNG and the other formats StbImageSharp reads; rows are kept bottom-up.
         public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable = false) {
+            Color32[] pixels;
             ImageResult image;
             try {
                 image = ImageResult.FromMemory(data, ColorComponents.RedGreenBlueAlpha);
+                pixels = new Color32[image.Width * image.Height];
+                for (var i = 0; i < pixels.Length; i++) {
+                    var source = ((image.Height - 1 - i / image.Width) * image.Width + i % image.Width) * 4;
+                    pixels[i] = new Color32(image.Data[source], image.Data[source + 1], image.Data[source + 2], image.Data[source + 3]);
+                }
             }
             catch (Exception) {
                 return false;
-            }
-            var pixels = new Color32[image.Width * image.Height];
-            for (var i = 0; i < pixels.Length; i++) {
-                var source = ((image.Height - 1 - i / image.Width) * image.Width + i % image.Width) * 4;
-                pixels[i] = new Color32(image.Data[source], image.Data[source + 1], image.Data[source + 2], image.Data[source + 3]);
             }
             tex.Reinitialize(image.Width, image.Height);
             tex.SetPixels32(pixels);
