@@ -312,9 +312,9 @@ namespace BadNorth.Musketeers
             // at 1, an enemy at 1 is skipped, and the first clear enemy at 0 is returned at once.
             int fewestAttackers = MaxAttackers;
             var fallback = default(Voxels.TowerDefense.Ballistics.LineOfSight.Sight);
-            // The current target is kept outright when nobody else attacks it. Its aim is not
-            // rechecked. With other attackers it is only a fallback.
-            if (current.agent)
+            // The current target is kept outright when nobody else attacks it, as long as its aim
+            // is still clear within the radius. With other attackers it is only a fallback.
+            if (current.agent && MusketeerCombat.TryGetClearAim(shooter.ShootPos, current, radius, out _))
             {
                 int currentAttackers = CountOtherAttacks(shooter, current.agent);
                 if (currentAttackers == 0)

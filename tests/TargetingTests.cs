@@ -45,10 +45,15 @@ public class TargetingTests {
         var wall = new GameObject("Wall") { layer = LayerMaster.Cover }.AddComponent<Collider>();
         wall.transform.position = new Vector3(-1.5f, 0, 4);
         wall.size = new Vector3(1, 2, 0.2f);
-        GameContent.SpawnEnemy(new Vector3(3, 0, 9));
+        var far = GameContent.SpawnEnemy(new Vector3(3, 0, 9));
         var clear = GameContent.SpawnEnemy(new Vector3(1.5f, 0, 4.5f));
         Host.Run(0.02f);
         Assert.Equal(new[] { clear }, sight.enemies.Select(enemy => enemy.agent));
+        // An aimed-at enemy that steps behind cover is given up for one in the clear.
+        Host.Run(0.1f);
+        clear.transform.position = new Vector3(-3, 0, 9);
+        Host.Run(1);
+        Assert.Equal(2, far.health);
     }
 
     [Fact]
