@@ -191,12 +191,12 @@ namespace BadNorth.Musketeers {
                 if (!MusketeerTargeting.IsAvailable(enemy)
                     || !MusketeerTargeting.HasAttackSlot(__instance, enemy)) return false;
 
-                var archerPos = __instance.agent;
+                var archer = __instance.agent;
                 var origin = ___shootable ? ___shootable.transform.position : __instance.ShootPos;
                 var range = ExtendRange(___trajectoryCalculator.maxValidRadius);
-                var appearance = archerPos.GetComponent<MusketeerAppearance>();
+                var appearance = archer.GetComponent<MusketeerAppearance>();
                 var direction = Vector3.zero;
-                if (appearance && MusketeerAppearance.TryGetMuzzle(archerPos, out var muzzle)) {
+                if (appearance && MusketeerAppearance.TryGetMuzzle(archer, out var muzzle)) {
                     var toTarget = AimPoint(enemy) - origin;
                     var mask = CoverMask(___target.mask0, ___target.mask1) | LayerMaster.viBodies.mask;
                     // The muzzle is used only if it does not reach within 0.16 of the target along

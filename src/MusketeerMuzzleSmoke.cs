@@ -50,23 +50,23 @@ namespace BadNorth.Musketeers {
                 var delay = i * 0.032f;
                 // Each puff runs 0 to 1 over the time left after its delay. The last puff starts
                 // at 0.096 s and ends at 1.65 s like the others.
-                var lifetime = Mathf.Clamp01((age - delay) / (Lifetime - delay));
-                var expansion = Mathf.Sqrt(lifetime);
+                var progress = Mathf.Clamp01((age - delay) / (Lifetime - delay));
+                var expansion = Mathf.Sqrt(progress);
                 // Eases out, so dispersal is already 0.75 at half life.
-                var dispersal = 1 - (1 - lifetime) * (1 - lifetime);
+                var dispersal = 1 - (1 - progress) * (1 - progress);
                 // Sideways offsets are −0.066, −0.022, 0.022 and 0.066.
-                var across = (i - 1.5f) * 0.044f;
+                var sideways = (i - 1.5f) * 0.044f;
                 var spriteRenderer = puffs[i];
 
                 spriteRenderer.transform.localPosition = heading * (0.025f + 0.025f * i + (0.16f + 0.024f * i) * dispersal)
-                    + this.across * (across * (0.25f + expansion))
-                    + Vector3.up * ((0.15f + 0.029f * i) * lifetime);
-                spriteRenderer.transform.rotation = face * Quaternion.AngleAxis(61 * i + 18 * lifetime, Vector3.forward);
+                    + across * (sideways * (0.25f + expansion))
+                    + Vector3.up * ((0.15f + 0.029f * i) * progress);
+                spriteRenderer.transform.rotation = face * Quaternion.AngleAxis(61 * i + 18 * progress, Vector3.forward);
                 spriteRenderer.transform.localScale = Vector3.one * (0.34f + 0.06f * i + (0.78f + 0.08f * i) * expansion);
                 // Later puffs fade in over 0.055 s after their delay. The first appears at full
                 // strength.
                 var release = i == 0 ? 1 : Mathf.SmoothStep(0, 1, (age - delay) / 0.055f);
-                var disperse = 1 - Mathf.SmoothStep(0, 1, lifetime);
+                var disperse = 1 - Mathf.SmoothStep(0, 1, progress);
                 spriteRenderer.color = new Color(0.83f, 0.81f, 0.76f, 0.6f * release * disperse);
             }
         }

@@ -6,10 +6,10 @@ namespace BadNorth.Musketeers{internal sealed class MusketeerReloadPose:MonoBeha
 /// </summary>
 internal void Play(float deadline,Material material,float paletteU){if(!glove){if(!gloveMesh)gloveMesh=MakeGlove(paletteU);var hand=new GameObject("Musketeer reload hand"){layer=gameObject.layer};glove=hand.transform;glove.SetParent(transform,false);hand.AddComponent<MeshFilter>().sharedMesh=gloveMesh;hand.AddComponent<MeshRenderer>().sharedMaterial=material;hand.SetActive(false);}readyAt=deadline;enabled=true;}
 /// <summary>
-/// Progress covers only the last five seconds before readyAt; with 2.5 s left, r is 0.5. Past the
+/// Progress covers only the last five seconds before readyAt; with 2.5 s left, it is 0.5. Past the
 /// deadline the pose disables itself, and OnDisable puts back the rest pose.
 /// </summary>
-void LateUpdate(){if(Time.time>=readyAt){enabled=false;return;}float r=Mathf.Clamp01(1-(readyAt-Time.time)/5f);float pull=Ease(r,.02f,.17f)*(1-Ease(r,.79f,1));float tap=Gesture(r,.22f,.59f)+.55f*Gesture(r,.57f,.76f);transform.localPosition=restPosition+new Vector3(-.016f,-.043f,-.030f)*pull;transform.localRotation=restRotation*Quaternion.Euler(44f*pull-9f*tap,-17f*pull,-14f*pull);bool loading=r>=.13f&&r<.87f;if(glove.gameObject.activeSelf!=loading)glove.gameObject.SetActive(loading);if(loading){float reachAndReturn=Ease(r,.13f,.25f)*(1-Ease(r,.74f,.87f));glove.localPosition=new Vector3(-.068f+.048f*reachAndReturn,-.011f+.025f*tap,-.022f+.126f*reachAndReturn-.052f*tap);glove.localRotation=Quaternion.Euler(12f-30f*tap,0,-18f);}}
+void LateUpdate(){if(Time.time>=readyAt){enabled=false;return;}float progress=Mathf.Clamp01(1-(readyAt-Time.time)/5f);float pull=Ease(progress,.02f,.17f)*(1-Ease(progress,.79f,1));float tap=Gesture(progress,.22f,.59f)+.55f*Gesture(progress,.57f,.76f);transform.localPosition=restPosition+new Vector3(-.016f,-.043f,-.030f)*pull;transform.localRotation=restRotation*Quaternion.Euler(44f*pull-9f*tap,-17f*pull,-14f*pull);bool loading=progress>=.13f&&progress<.87f;if(glove.gameObject.activeSelf!=loading)glove.gameObject.SetActive(loading);if(loading){float reachAndReturn=Ease(progress,.13f,.25f)*(1-Ease(progress,.74f,.87f));glove.localPosition=new Vector3(-.068f+.048f*reachAndReturn,-.011f+.025f*tap,-.022f+.126f*reachAndReturn-.052f*tap);glove.localRotation=Quaternion.Euler(12f-30f*tap,0,-18f);}}
 /// <summary>
 /// Returns to the rest pose captured in Awake, so no offset is left after an interrupted reload.
 /// </summary>

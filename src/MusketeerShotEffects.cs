@@ -5,7 +5,7 @@ static Camera battleCamera;SpriteRenderer flash;MusketeerMuzzleSmoke smoke;Vecto
 internal static void Play(Agent shooter,Vector3 origin,Vector3 velocity,int layer){
     if(!shooter||!shooter.gameObject.activeInHierarchy)return;
     var effects=shooter.GetComponent<MusketeerShotEffects>();if(!effects)effects=shooter.gameObject.AddComponent<MusketeerShotEffects>();
-    if(MusketeerAppearance.TryGetMuzzle(shooter,out Vector3 rendererOrigin))origin=rendererOrigin;
+    if(MusketeerAppearance.TryGetMuzzle(shooter,out Vector3 muzzle))origin=muzzle;
     effects.Fire(origin,velocity.normalized,layer);
 }
 void Fire(Vector3 origin,Vector3 heading,int layer){
