@@ -22,7 +22,7 @@ void Fire(Vector3 origin,Vector3 heading,int layer){
 /// <summary>
 /// Smoke that is still showing gets 1.65 s to finish before it is destroyed.
 /// </summary>
-void OnDestroy(){if(smoke)Destroy(smoke.gameObject,smoke.gameObject.activeSelf?1.65f:0f);}
+void OnDestroy(){if(smoke)Destroy(smoke.gameObject,smoke.gameObject.activeSelf?MusketeerMuzzleSmoke.Lifetime:0f);}
 void LateUpdate(){
     // The flash lasts 75 ms. At half progress, alpha is 0.75 and scale is 0.825.
     float progress=(Time.unscaledTime-firedAt)/FlashSeconds;if(progress>=1){flash.enabled=false;enabled=false;return;}
