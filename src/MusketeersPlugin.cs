@@ -336,9 +336,8 @@ namespace BadNorth.Musketeers
                     continue;
                 }
                 int attackers = CountOtherAttacks(shooter, enemy);
-                Vector3 aim;
                 // The cheap attacker count runs before the aim test.
-                if (attackers >= fewestAttackers || !MusketeerCombat.TryGetClearAim(shootPos, sight, radius, out aim))
+                if (attackers >= fewestAttackers || !MusketeerCombat.TryGetClearAim(shootPos, sight, radius, out _))
                 {
                     continue;
                 }
@@ -492,9 +491,8 @@ namespace BadNorth.Musketeers
                     mask0 = LayerMaster.arrowLow,
                     mask1 = LayerMaster.arrowHigh
                 };
-                Vector3 aimPoint;
                 // The sight is kept only when a clear straight aim exists within the radius.
-                if (MusketeerCombat.TryGetClearAim(shooter.ShootPos, sight, ___radius, out aimPoint))
+                if (MusketeerCombat.TryGetClearAim(shooter.ShootPos, sight, ___radius, out _))
                 {
                     __result = sight;
                 }
